@@ -116,7 +116,7 @@ namespace TELVEVIO.LC.TaskScanner
       public override string ToString()
       {
          return String.Format("ScheduledTask: Interval={0}, Next triggered time={1}, task={2}",
-            ExecutionInterval.Milliseconds,
+            ExecutionInterval.TotalMilliseconds,
             NextTriggeredTime.TimeOfDay, Task.FriendlyName);
       }
    }
