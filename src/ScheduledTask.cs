@@ -99,10 +99,18 @@ namespace TELVEVIO.LC.TaskScanner
          // jobs.
          Thread thread = new Thread(delegate(object x)
          {
-            if(Task != null)
-               Task.Execute();
+            try
+            {
+               if(Task != null)
+                  Task.Execute();
+            }
+            catch (Exception ex)
+            {
+               // A failing job is logged, so it neither ends the process nor stays busy.
+               LcLogger.ErrorFormat(ToString(), "Execute failed: {0}", ex);
+            }
 
-            // Clears the busy flag only after the job returns, which allows the next run.
+            // Clears the busy flag only after the job returns or fails, which allows the next run.
             Interlocked.Exchange(ref isBusy_, BoolRefType.False);
          });
 

@@ -76,11 +76,14 @@ namespace TELVEVIO.LC.TaskScanner
       public void Resume()
       {
          LcLogger.Debug(ToString(), "Resume the scan.");
-         foreach (var task in scanList_)
+         lock (listLock_)
          {
-            LcLogger.DebugFormat(ToString(), "Resume the scan before, next time={0}.", task.NextTriggeredTime);
-            task.ResumeNextTriggeredTime();
-            LcLogger.DebugFormat(ToString(), "Resume the scan after, next time={0}.", task.NextTriggeredTime);
+            foreach (var task in scanList_)
+            {
+               LcLogger.DebugFormat(ToString(), "Resume the scan before, next time={0}.", task.NextTriggeredTime);
+               task.ResumeNextTriggeredTime();
+               LcLogger.DebugFormat(ToString(), "Resume the scan after, next time={0}.", task.NextTriggeredTime);
+            }
          }
          StartTimer();
       }
@@ -105,11 +108,6 @@ namespace TELVEVIO.LC.TaskScanner
 
       private void Scan(object state)
       {
-         // Bails out when a callback fires after Stop, so the timer is not re-armed.
-         if (IsTimerStopped)
-         {
-            return;
-         }
          ScheduledTask[] copy;
          lock (listLock_)
          {
@@ -119,6 +117,12 @@ namespace TELVEVIO.LC.TaskScanner
          }
          lock (timerLock_)
          {
+            // Bails out when a callback fires after Stop or Dispose, so the timer is not re-armed.
+            // The check is under the timer lock, so a Stop cannot slip in after it.
+            if (IsTimerStopped)
+            {
+               return;
+            }
             foreach (var task in copy)
             {
                task.Evaluate();

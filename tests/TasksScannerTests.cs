@@ -19,6 +19,7 @@ namespace TELVEVIO.LC.TaskScanner.Tests
 
          public string FriendlyName { get; set; }
          public int RunTime { get; set; }
+         public bool Throws { get; set; }
          public int MaxRunning { get; private set; }
 
          public void Execute()
@@ -31,6 +32,10 @@ namespace TELVEVIO.LC.TaskScanner.Tests
             }
             Thread.Sleep(RunTime);
             Interlocked.Decrement(ref running_);
+            if (Throws)
+            {
+               throw new InvalidOperationException("Job failed.");
+            }
          }
 
          public int Count
@@ -77,7 +82,10 @@ namespace TELVEVIO.LC.TaskScanner.Tests
          var task = new CountingTask();
          var added = DateTime.Now;
          var scanner = StartWith(300, task);
-         WaitFor(() => task.Count >= 3);
+         // A job that throws neither ends the process nor stays busy.
+         var failing = new CountingTask { Throws = true };
+         scanner.AddTask(300, failing);
+         WaitFor(() => task.Count >= 3 && failing.Count >= 2);
          Assert.True(task.Run(0) - added >= TimeSpan.FromMilliseconds(300));
          ((IDisposable)scanner).Dispose();
       }
