@@ -94,7 +94,7 @@ namespace TELVEVIO.LC.TaskScanner
          StopTimer();
       }
 
-      #region IDispose members
+      #region IDisposable members
 
       public void Dispose()
       {
